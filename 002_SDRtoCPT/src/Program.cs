@@ -4,6 +4,7 @@ using Spectre.Console.Cli.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using SDRtoCPT.Commands;
+using Properties = SDRtoCPT.Properties;
 
 /// <summary>
 /// Entry point; configuration is built before the container because every command reads its

@@ -368,7 +368,7 @@ namespace DocLib.Extensions
         /// All writes share one open package and are saved once at the end; an exception before
         /// Save leaves the file unchanged.
         /// </summary>
-        public static void WriteContentControlsValues(string documentPath, List<(string, string)> contentControlsValues)
+        public static void WriteContentControlsValues(this string documentPath, List<(string, string)> contentControlsValues)
         {
             using (var document = WordprocessingDocument.Open(documentPath, true))
             {

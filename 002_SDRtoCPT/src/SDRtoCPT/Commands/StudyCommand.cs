@@ -336,7 +336,7 @@ namespace SDRtoCPT.Commands
                                                                              */
 
                                                                             string valueHeaderIndex = $"{"["}{contentControlIndex + 1}{":"}{childIndex + 1}{"]"}";
-                                                                            string captionIndexKeyValueLabel = contentControl.EndsWith("K") ? "K" : string.Empty;
+                                                                            string captionIndexKeyValueLabel = parentContentControlTitle.EndsWith("K") ? "K" : string.Empty;
                                                                             string childContentControlTitle = $"{childVariableName}{valueHeaderIndex}{captionIndexKeyValueLabel}";
 
                                                                             // Don't add it if something else has already added it.
@@ -505,7 +505,7 @@ namespace SDRtoCPT.Commands
             }
             if (!string.IsNullOrWhiteSpace(settings.ReadFile) && !File.Exists(settings.ReadFile))
             {
-                return ValidationResult.Error(Resources.InvalidPathMessage + $" '{settings.ReadFile ?? string.Empty}'");
+                return ValidationResult.Error(string.Format(Resources.InvalidPathMessage, settings.ReadFile));
             }
             // An omitted --study-id binds to Guid.Empty, which is rejected here.
             if (Guid.Empty == settings.StudyId)
