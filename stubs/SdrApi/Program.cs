@@ -20,7 +20,7 @@ IResult GetStudy(HttpRequest request, string studyId)
         return Results.BadRequest();
     }
 
-    string file = Path.Combine(studies, Path.GetFileName(studyId) + ".json");
+    string file = Path.Combine(studies, studyId + ".json");
     return File.Exists(file) ? Results.Text(File.ReadAllText(file), "application/json") : Results.NotFound();
 }
 

@@ -45,7 +45,7 @@ namespace SdrClient
         /// </summary>
         public static string? GetParentJsonPath(string jsonPathToValue, string json)
         {
-            Node? node = JsonPath.Parse(jsonPathToValue).Evaluate(JsonNode.Parse(json)).Matches.FirstOrDefault();
+            Node? node = Select(jsonPathToValue, json, out _).FirstOrDefault();
             if (node == null || node.Location == null || node.Location.Segments.Length == 0)
             {
                 return null;
