@@ -18,6 +18,10 @@ public class DocLibRuleTests
         Assert.Equal(new[] { "ArmName[1]", "ArmName[2]", "ArmName[3]K" }, document.GetContentControlsForVariable(new Variable { Name = "armname" }));
         Assert.Equal(new[] { "StudyTitle" }, document.GetContentControlsForVariable("STUDYTITLE"));
         Assert.Empty(document.GetContentControlsForVariable(new Variable { Name = " " }));
+        using (FileStream reader = new(document.File, FileMode.Open, FileAccess.Read, FileShare.Read))
+        {
+            Assert.Equal(new[] { "cpt:Sponsor" }, document.ContentControlsForVariablesTitles());
+        }
     }
 
     [Fact]

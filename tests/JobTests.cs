@@ -70,6 +70,24 @@ public class JobTests
         Assert.Equal("?", ReadControl(document, "ArmNameTotal"));
     }
 
+    [Fact]
+    public void Study_CptFile_MapEntriesWithOnlyOnePart_AreSkippedOrWrittenFromTheirOwnValues()
+    {
+        string document = BuildDocument();
+        Dictionary<string, string> environment = new()
+        {
+            ["Settings__Map__6__SdrEntry__JsonPath"] = "$.studyDetails.studyPhase",
+            ["Settings__Map__7__VariableEntry__Name"] = "ArmNameTotal",
+            ["Settings__Map__7__VariableEntry__Values__0"] = "Three arms",
+        };
+
+        (int exitCode, string output) = RunWith(environment, "study", "--read-file", Sample, "--study-id", StudyId, "--cpt-file", document);
+
+        Assert.Equal(0, exitCode);
+        Assert.Equal("Three arms", ReadControl(document, "ArmNameTotal"));
+        Assert.Equal("Run-in", ReadControl(document, "ArmEpoch[3:1]K"));
+    }
+
     [Theory]
     [InlineData("Exactly one option", "--api", "--read-file", "SAMPLE", "--study-id", StudyId)]
     [InlineData("API requires authentication options", "--api", "--token", "t", "--certificate", "c.pfx", "--study-id", StudyId)]

@@ -21,15 +21,19 @@ public static class Support
     public static (int ExitCode, string Output) Run(params string[] args) => RunAgainst(null, args);
 
     /// <summary>
-    /// Runs the program with Settings__ApiServerUrl set, when given; the output without ANSI styles.
+    /// Runs the program with Settings__ApiServerUrl set, when given.
     /// </summary>
-    public static (int ExitCode, string Output) RunAgainst(string? apiServerUrl, params string[] args)
+    public static (int ExitCode, string Output) RunAgainst(string? apiServerUrl, params string[] args) =>
+        RunWith(apiServerUrl == null ? new() : new() { ["Settings__ApiServerUrl"] = apiServerUrl }, args);
+
+    /// <summary>
+    /// Runs the program with these environment variables (settings overrides such as
+    /// Settings__Map__6__VariableEntry__Name); the output without ANSI styles.
+    /// </summary>
+    public static (int ExitCode, string Output) RunWith(Dictionary<string, string> environment, params string[] args)
     {
         using Process process = Start("SDRtoCPT.dll", args);
-        if (apiServerUrl != null)
-        {
-            process.StartInfo.Environment["Settings__ApiServerUrl"] = apiServerUrl;
-        }
+        environment.ToList().ForEach(variable => process.StartInfo.Environment[variable.Key] = variable.Value);
         process.Start();
         Task<string> error = process.StandardError.ReadToEndAsync();
         string output = process.StandardOutput.ReadToEnd();

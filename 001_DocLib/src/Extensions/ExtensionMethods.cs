@@ -89,7 +89,7 @@ namespace DocLib.Extensions
 
         /// <summary>
         /// Results are materialized before the package is disposed; the elements are detached from
-        /// any open document afterwards. Opened for writing although nothing is written here.
+        /// any open document afterwards. Opened read-only, so the file is never rewritten here.
         /// </summary>
         public static IEnumerable<SdtElement> ContentControlsElements(string documentPath)
         {
@@ -100,7 +100,7 @@ namespace DocLib.Extensions
                 return contentControlsElements;
             }
 
-            using (var ctsDocument = WordprocessingDocument.Open(documentPath, true))
+            using (var ctsDocument = WordprocessingDocument.Open(documentPath, false))
             {
                 contentControlsElements = ctsDocument.ContentControlsElements().ToList();
 
@@ -301,7 +301,8 @@ namespace DocLib.Extensions
             {
                 // Each candidate part is parsed fully; a part that is not well-formed XML makes
                 // this throw. The first part whose root namespace matches exactly wins.
-                var doc = XDocument.Load(customXmlPart.GetStream(FileMode.Open, FileAccess.Read));
+                using var stream = customXmlPart.GetStream(FileMode.Open, FileAccess.Read);
+                var doc = XDocument.Load(stream);
 
                 var namespaceValue = doc.Root?.Name.NamespaceName;
 
@@ -350,7 +351,8 @@ namespace DocLib.Extensions
                 return new List<XElement>();
             }
 
-            var variablesXmlDocument = XDocument.Load(variablesCustomXmlPart.GetStream(FileMode.Open, FileAccess.Read));
+            using var stream = variablesCustomXmlPart.GetStream(FileMode.Open, FileAccess.Read);
+            var variablesXmlDocument = XDocument.Load(stream);
 
             if (variablesXmlDocument.Root == null)
             {
@@ -437,9 +439,7 @@ namespace DocLib.Extensions
 
                     if (contentControl.Descendants<SdtContentCell>().First().Descendants<Run>().Count() > 1)
                     {
-                        // Only direct child runs of the cell content are removed, while the count
-                        // above includes nested runs.
-                        contentControl.Descendants<SdtContentCell>().First().Elements<Run>().Skip(1).ToList().ForEach(run => run.Remove());
+                        contentControl.Descendants<SdtContentCell>().First().Descendants<Run>().Skip(1).ToList().ForEach(run => run.Remove());
                     }
 
                     if (contentControl.Descendants<SdtContentCell>().First().Descendants<Text>().Count() > 1)

@@ -228,7 +228,7 @@ namespace SDRtoCPT.Commands
                         // has pairs. This stops duplicate map rows, and children filled in
                         // earlier, from being paired twice.
                         if (mapEntry.VariableEntry != null &&
-                            !(settings.Map.Any(entry => entry.VariableEntry.Name == mapEntry.VariableEntry.Name &&
+                            !(settings.Map.Any(entry => entry.VariableEntry?.Name == mapEntry.VariableEntry.Name &&
                                 entry.ContentControlsValues.Count > 0)))
                         {
                             List<string> contentControlsForVariable = new();
@@ -252,7 +252,7 @@ namespace SDRtoCPT.Commands
                                 // Child pairing runs only when the SDR entry defines a path to
                                 // children and the document links this variable to a child
                                 // variable.
-                                if (mapEntry.VariableEntry != null && mapEntry.SdrEntry.HasChildrenPath())
+                                if (mapEntry.VariableEntry != null && mapEntry.SdrEntry != null && mapEntry.SdrEntry.HasChildrenPath())
                                 {
                                     // Get the variable's linked child's Name (if it has one)
                                     string? childVariableName =
@@ -264,7 +264,7 @@ namespace SDRtoCPT.Commands
                                         // Find the Map entry entry where child's Name matches
                                         MapEntry? childMapEntry = settings.Map
                                             .FirstOrDefault(mapEntry =>
-                                            mapEntry.VariableEntry.Name == childVariableName);
+                                            mapEntry.VariableEntry?.Name == childVariableName);
 
                                         // If we did, generate ContentControlsValues for the child
                                         if (childMapEntry != null)
