@@ -81,7 +81,7 @@ public class JobTests
             ["Settings__Map__7__VariableEntry__Values__0"] = "Three arms",
         };
 
-        (int exitCode, string output) = RunWith(environment, "study", "--read-file", Sample, "--study-id", StudyId, "--cpt-file", document);
+        (int exitCode, _) = RunWith(environment, "study", "--read-file", Sample, "--study-id", StudyId, "--cpt-file", document);
 
         Assert.Equal(0, exitCode);
         Assert.Equal("Three arms", ReadControl(document, "ArmNameTotal"));
